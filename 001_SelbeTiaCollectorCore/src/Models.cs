@@ -38,7 +38,7 @@ public sealed record CollectorRuntimeMetadata(
 /// the text shown with it.
 /// </summary>
 public sealed record CollectorPolicyDecision(
-    bool BlockSubmission,
-    bool WarnOnly,
-    bool RequiresPrompt,
+    bool ShouldBlock,
+    bool ShouldWarn,
+    bool SwitchToPreviewScan,
     string Message);
