@@ -46,4 +46,14 @@ public sealed class CollectorPolicyEvaluatorTests
         Assert.False(CollectorPolicyEvaluator.EvaluateScan(Metadata, null).ShouldWarn);
         Assert.False(CollectorPolicyEvaluator.EvaluateScan(Metadata, Policy()).ShouldWarn);
     }
+
+    [Fact]
+    public void IsOlderThanIgnoresASuffixAndNeverCallsABlankOrUnparsableVersionOlder()
+    {
+        Assert.True(CollectorPolicyEvaluator.IsOlderThan("1.2.2-beta", "1.2.3"));
+        Assert.False(CollectorPolicyEvaluator.IsOlderThan("1.2.3-beta", "1.2.3"));
+        Assert.False(CollectorPolicyEvaluator.IsOlderThan("1.0", " "));
+        Assert.False(CollectorPolicyEvaluator.IsOlderThan("dev", "9.0"));
+        Assert.False(CollectorPolicyEvaluator.IsOlderThan("1.0", "latest"));
+    }
 }
