@@ -37,7 +37,7 @@ public sealed class AnalyzerTests
         var truncated = Path.Combine(folder.Root, "Truncated.exe");
         File.WriteAllBytes(truncated, File.ReadAllBytes(GameExe)[..1024]);
         var text = folder.WriteFile("Text.exe", "MZ but not a portable executable");
-        var index = await new BoundedFileIndexer().CreateAsync(new DiscoveredGame("Game", folder.Root, "manual", "extra-root", [], []), CancellationToken.None);
+        var index = await BoundedFileIndexTests.IndexAsync(folder.Root);
 
         Assert.Empty(PortableExecutableImportInspector.ReadImportedModules(index, truncated));
         Assert.Empty(PortableExecutableImportInspector.ReadImportedModules(index, text));

@@ -5,7 +5,7 @@ namespace SelbeTia.Collector.Tests;
 
 public sealed class BoundedFileIndexTests
 {
-    private static Task<BoundedFileIndex> IndexAsync(string root) =>
+    internal static Task<BoundedFileIndex> IndexAsync(string root) =>
         new BoundedFileIndexer().CreateAsync(new DiscoveredGame("Game", root, "manual", "extra-root", [], []), CancellationToken.None);
 
     [Fact]
