@@ -176,8 +176,9 @@ internal static class BattleNetProductDatabase
                 }
 
                 // The length is checked against int range before the cast, so a huge value cannot
-                // wrap to a negative slice length.
-                if (payloadLength > int.MaxValue || offset + (int)payloadLength > bytes.Length)
+                // wrap to a negative slice length, and then against the bytes left, so no sum can
+                // overflow.
+                if (payloadLength > int.MaxValue || (int)payloadLength > bytes.Length - offset)
                 {
                     return false;
                 }

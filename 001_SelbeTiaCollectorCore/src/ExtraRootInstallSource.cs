@@ -32,7 +32,8 @@ public sealed class ExtraRootInstallSource : IGameInstallSource
                 games.TryAdd(extraRoot, DiscoveryHelpers.CreateGame(name, extraRoot, "manual", "extra-root", [extraRoot], relatedDirectoryResolver.GetRelatedDirectories(name, extraRoot)));
             }
 
-            foreach (var childDirectory in Directory.EnumerateDirectories(extraRoot))
+            // A root the user may not list yields no children instead of ending the discovery.
+            foreach (var childDirectory in Directory.EnumerateDirectories(extraRoot, "*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 if (!LooksLikeGameRoot(childDirectory))
                 {

@@ -13,13 +13,30 @@ public sealed class DiscoveryTests
         folder.Folder("Library", "UnityGame", "UnityGame_Data");
         folder.WriteFile("Library/GodotGame/game.pck");
         folder.WriteFile("Library/Tools/Deep/deep.exe");
+        // A root the user may not list (this only denies when the tests run as a user other than root).
+        var locked = folder.Folder("Locked");
+        File.SetUnixFileMode(locked, UnixFileMode.None);
         var knownFolders = new TestKnownFolders([]);
-        var options = new CollectorScanOptions { ExtraRoots = [Path.Combine(folder.Root, "Library") + "/", Path.Combine(folder.Root, "Missing")] };
+        var options = new CollectorScanOptions { ExtraRoots = [locked, Path.Combine(folder.Root, "Library") + "/", Path.Combine(folder.Root, "Missing")] };
 
         var games = await new ExtraRootInstallSource(options, new RelatedDirectoryResolver(knownFolders)).DiscoverAsync(CancellationToken.None);
+        File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         Assert.Equal(["ExeGame", "GodotGame", "Library", "UnityGame"], games.Select(x => x.DisplayName).Order());
         Assert.All(games, x => Assert.Equal(("manual", "extra-root"), (x.Store, x.DiscoveryMethod)));
+    }
+
+    [Fact]
+    public void BattleNetDatabaseKeepsTheInstallsBeforeAFieldWhoseLengthRunsPastTheEnd()
+    {
+        using var folder = new TestFolder();
+        var path = Path.Combine(folder.Root, "product.db");
+        byte[] install = [0x12, 3, .. "pro"u8, 0x1A, 6, 0x0A, 4, .. "C:\\G"u8];
+        File.WriteAllBytes(path, [0x0A, (byte)install.Length, .. install, 0x0A, 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0]);
+
+        var installs = BattleNetProductDatabase.Parse(path);
+
+        Assert.Equal([new BattleNetProductInstall("pro", "C:\\G", true)], installs);
     }
 
     [Fact]
