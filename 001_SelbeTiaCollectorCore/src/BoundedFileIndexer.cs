@@ -144,7 +144,7 @@ public sealed class BoundedFileIndexer : IBoundedFileIndexer
                     var fileInfo = new FileInfo(filePath);
                     // Files outside the install root, from related directories, keep only their
                     // file name as the relative path.
-                    var relativePath = fileInfo.FullName.StartsWith(installRoot, StringComparison.OrdinalIgnoreCase)
+                    var relativePath = fileInfo.FullName.StartsWith(installRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                         ? Path.GetRelativePath(installRoot, fileInfo.FullName)
                         : fileInfo.Name;
 

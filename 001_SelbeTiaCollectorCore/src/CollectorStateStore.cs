@@ -40,7 +40,7 @@ public sealed class CollectorStateStore
 
             return document ?? new CollectorStateDocument(Array.Empty<CollectorGameState>());
         }
-        catch
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             return new CollectorStateDocument(Array.Empty<CollectorGameState>());
         }

@@ -97,16 +97,11 @@ public static class ValveKeyValueParser
                 case '"':
                 {
                     var end = index + 1;
-                    while (end < content.Length)
+                    while (end < content.Length && content[end] != '"')
                     {
-                        // A quote preceded by a backslash is treated as escaped and does not end
-                        // the string.
-                        if (content[end] == '"' && content[end - 1] != '\\')
-                        {
-                            break;
-                        }
-
-                        end++;
+                        // A backslash escapes the character after it, so an escaped quote does not
+                        // end the string and an escaped backslash before a quote does.
+                        end += content[end] == '\\' ? 2 : 1;
                     }
 
                     // An unterminated string ends tokenizing, so everything after it is lost.
@@ -115,8 +110,8 @@ public static class ValveKeyValueParser
                         yield break;
                     }
 
-                    // Escaped quotes are restored before escaped backslashes, matching the order
-                    // used to find the end.
+                    // Escaped quotes are restored before escaped backslashes; inside the string a
+                    // backslash before a quote is always an escaping one.
                     yield return content[(index + 1)..end]
                         .Replace("\\\"", "\"", StringComparison.Ordinal)
                         .Replace("\\\\", "\\", StringComparison.Ordinal);

@@ -19,7 +19,7 @@ public sealed class WindowsKnownFolderResolver : IKnownFolderResolver
         [KnownFolderKind.LocalLow] = new("a520a1a4-1780-4ff6-bd18-167343c5af16"),
         [KnownFolderKind.RoamingAppData] = new("3eb685db-65f9-4cf6-a03a-e3ef65729f3d"),
         [KnownFolderKind.Documents] = new("fdd39ad0-238f-46af-adb4-6c85480369c7"),
-        [KnownFolderKind.SavedGames] = new("4c5c32ff-bb9d-43b0-bf5c-bd3d44b12c26"),
+        [KnownFolderKind.SavedGames] = new("4c5c32ff-bb9d-43b0-b5b4-2d72e54eaaa4"),
         [KnownFolderKind.PublicDocuments] = new("ed4824af-dce4-45a8-81e2-fc7965083634"),
     };
 
