@@ -23,7 +23,7 @@ public sealed class PublishedCollectorFixture : IDisposable
         }
 
         var runtime = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
-        var publish = Start("dotnet", null, "publish", Path.Combine(repository.FullName, "004_SelbeTiaCollector"),
+        var publish = Start("dotnet", null, "publish", Path.Combine(repository.FullName, "src", "SelbeTia.Collector"),
             "-r", runtime, "--self-contained", "-o", Path.Combine(_root, "collector"), "--artifacts-path", Path.Combine(_root, "artifacts"));
         Assert.True(publish.ExitCode == 0, publish.StandardOutput);
     }
