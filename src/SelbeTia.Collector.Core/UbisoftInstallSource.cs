@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using SelbeTia.Contracts;
 
 namespace SelbeTia.Collector.Core;
 
