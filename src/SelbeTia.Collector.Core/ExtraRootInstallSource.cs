@@ -5,13 +5,13 @@ namespace SelbeTia.Collector.Core;
 [SupportedOSPlatform("windows")]
 public sealed class ExtraRootInstallSource : IGameInstallSource
 {
-    private readonly CollectorScanOptions scanOptions;
-    private readonly RelatedDirectoryResolver relatedDirectoryResolver;
+    private readonly CollectorScanOptions _scanOptions;
+    private readonly RelatedDirectoryResolver _relatedDirectoryResolver;
 
     public ExtraRootInstallSource(CollectorScanOptions scanOptions, RelatedDirectoryResolver relatedDirectoryResolver)
     {
-        this.scanOptions = scanOptions;
-        this.relatedDirectoryResolver = relatedDirectoryResolver;
+        _scanOptions = scanOptions;
+        _relatedDirectoryResolver = relatedDirectoryResolver;
     }
 
     public Task<IReadOnlyList<DiscoveredGame>> DiscoverAsync(CancellationToken cancellationToken)
@@ -20,7 +20,7 @@ public sealed class ExtraRootInstallSource : IGameInstallSource
         // one game, and TryAdd keeps the first entry found.
         var games = new Dictionary<string, DiscoveredGame>(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var extraRoot in scanOptions.ExtraRoots.Where(Directory.Exists))
+        foreach (var extraRoot in _scanOptions.ExtraRoots.Where(Directory.Exists))
         {
             // The root itself and each of its direct children are tested, so one root can yield
             // both itself and its subfolders; deeper levels are never scanned.
@@ -29,7 +29,7 @@ public sealed class ExtraRootInstallSource : IGameInstallSource
                 // Trimming trailing separators matters because Path.GetFileName returns an empty
                 // string for a path ending in a separator.
                 var name = Path.GetFileName(extraRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-                games.TryAdd(extraRoot, DiscoveryHelpers.CreateGame(name, extraRoot, "manual", "extra-root", [extraRoot], relatedDirectoryResolver.GetRelatedDirectories(name, extraRoot)));
+                games.TryAdd(extraRoot, DiscoveryHelpers.CreateGame(name, extraRoot, "manual", "extra-root", [extraRoot], _relatedDirectoryResolver.GetRelatedDirectories(name, extraRoot)));
             }
 
             // A root the user may not list yields no children instead of ending the discovery.
@@ -42,7 +42,7 @@ public sealed class ExtraRootInstallSource : IGameInstallSource
 
                 var name = Path.GetFileName(childDirectory);
                 // The evidence path is the scanned root, not the child folder.
-                games.TryAdd(childDirectory, DiscoveryHelpers.CreateGame(name, childDirectory, "manual", "extra-root", [extraRoot], relatedDirectoryResolver.GetRelatedDirectories(name, childDirectory)));
+                games.TryAdd(childDirectory, DiscoveryHelpers.CreateGame(name, childDirectory, "manual", "extra-root", [extraRoot], _relatedDirectoryResolver.GetRelatedDirectories(name, childDirectory)));
             }
         }
 

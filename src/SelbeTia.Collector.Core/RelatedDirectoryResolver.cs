@@ -6,38 +6,38 @@ namespace SelbeTia.Collector.Core;
 /// </summary>
 public sealed class RelatedDirectoryResolver
 {
-    private readonly IKnownFolderResolver knownFolderResolver;
+    private readonly IKnownFolderResolver _knownFolderResolver;
 
     public RelatedDirectoryResolver(IKnownFolderResolver knownFolderResolver)
     {
-        this.knownFolderResolver = knownFolderResolver;
+        _knownFolderResolver = knownFolderResolver;
     }
 
     public IReadOnlyList<string> GetRelatedDirectories(string displayName, string installPath)
     {
-        var candidates = this.BuildCandidates(displayName, installPath);
+        var candidates = BuildCandidates(displayName, installPath);
         // The set removes duplicates that arise when several roots or candidates reach the same
         // folder, ignoring case as Windows paths do.
         var relatedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var root in new[]
         {
-            this.knownFolderResolver.GetPath(KnownFolderKind.SavedGames),
-            this.knownFolderResolver.GetPath(KnownFolderKind.LocalAppData),
-            this.knownFolderResolver.GetPath(KnownFolderKind.LocalLow),
-            this.knownFolderResolver.GetPath(KnownFolderKind.RoamingAppData),
+            _knownFolderResolver.GetPath(KnownFolderKind.SavedGames),
+            _knownFolderResolver.GetPath(KnownFolderKind.LocalAppData),
+            _knownFolderResolver.GetPath(KnownFolderKind.LocalLow),
+            _knownFolderResolver.GetPath(KnownFolderKind.RoamingAppData),
         })
         {
-            this.AddDirectories(root, candidates, relatedDirectories);
+            AddDirectories(root, candidates, relatedDirectories);
         }
 
-        var documents = this.knownFolderResolver.GetPath(KnownFolderKind.Documents);
+        var documents = _knownFolderResolver.GetPath(KnownFolderKind.Documents);
         if (!string.IsNullOrWhiteSpace(documents))
         {
             // "My Games" is tried before the bare Documents folder; order has no effect on the
             // result because a set is returned.
-            this.AddDirectories(Path.Combine(documents, "My Games"), candidates, relatedDirectories);
-            this.AddDirectories(documents, candidates, relatedDirectories);
+            AddDirectories(Path.Combine(documents, "My Games"), candidates, relatedDirectories);
+            AddDirectories(documents, candidates, relatedDirectories);
         }
 
         return [.. relatedDirectories];

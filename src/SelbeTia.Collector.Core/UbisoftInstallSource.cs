@@ -18,8 +18,8 @@ public sealed class UbisoftInstallSource : IGameInstallSource
 
     private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
-    private IRegistryReader _registryReader;
-    private RelatedDirectoryResolver _relatedDirectoryResolver;
+    private readonly IRegistryReader _registryReader;
+    private readonly RelatedDirectoryResolver _relatedDirectoryResolver;
 
     public UbisoftInstallSource(IRegistryReader registryReader, RelatedDirectoryResolver relatedDirectoryResolver)
     {
