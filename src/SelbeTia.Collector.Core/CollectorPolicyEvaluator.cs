@@ -147,7 +147,7 @@ public static class CollectorPolicyEvaluator
     {
         // A blank required protocol means "2". The comparison is exact after trimming, so "2" and
         // "2.0" differ.
-        var required = string.IsNullOrWhiteSpace(requiredProtocolVersion) ? "2" : requiredProtocolVersion.Trim();
+        var required = string.IsNullOrWhiteSpace(requiredProtocolVersion) ? CollectorProtocolDefaults.Version : requiredProtocolVersion.Trim();
         return string.Equals(collectorProtocolVersion.Trim(), required, StringComparison.Ordinal);
     }
 

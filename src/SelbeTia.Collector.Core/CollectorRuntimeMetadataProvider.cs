@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using SelbeTia.Contracts;
 
 namespace SelbeTia.Collector.Core;
 
@@ -27,7 +28,7 @@ public sealed class CollectorRuntimeMetadataProvider
         var versionFilePath = Path.Combine(_baseDirectory, "version.json");
         if (!File.Exists(versionFilePath))
         {
-            return new CollectorRuntimeMetadata(_fallbackVersion, "2", "dev", _fallbackChannel);
+            return new CollectorRuntimeMetadata(_fallbackVersion, CollectorProtocolDefaults.Version, "dev", _fallbackChannel);
         }
 
         try
@@ -37,13 +38,13 @@ public sealed class CollectorRuntimeMetadataProvider
             // Each field falls back on its own, so a partial file still loads.
             return new CollectorRuntimeMetadata(
                 document?.Version ?? _fallbackVersion,
-                document?.ProtocolVersion ?? "2",
+                document?.ProtocolVersion ?? CollectorProtocolDefaults.Version,
                 document?.PackageSha256 ?? "dev",
                 document?.Channel ?? _fallbackChannel);
         }
         catch
         {
-            return new CollectorRuntimeMetadata(_fallbackVersion, "2", "dev", _fallbackChannel);
+            return new CollectorRuntimeMetadata(_fallbackVersion, CollectorProtocolDefaults.Version, "dev", _fallbackChannel);
         }
     }
 
