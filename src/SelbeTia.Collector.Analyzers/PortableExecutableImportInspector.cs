@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Collections.Immutable;
 using System.Reflection.PortableExecutable;
 using System.Text;
 using SelbeTia.Collector.Core;
@@ -81,7 +82,7 @@ internal static class PortableExecutableImportInspector
     }
 
     private static bool TryLoadSection(
-        System.Collections.Immutable.ImmutableArray<SectionHeader> sections,
+        ImmutableArray<SectionHeader> sections,
         int rva,
         BoundedFileIndex fileIndex,
         string path,
@@ -129,7 +130,7 @@ internal static class PortableExecutableImportInspector
     }
 
     private static bool TryReadNullTerminatedAscii(
-        System.Collections.Immutable.ImmutableArray<SectionHeader> sections,
+        ImmutableArray<SectionHeader> sections,
         int rva,
         BoundedFileIndex fileIndex,
         string path,

@@ -62,7 +62,7 @@ internal static class BattleNetProductDatabase
             switch (fieldNumber, wireType)
             {
                 case (2, 2):
-                    productCode = TryReadUtf8(payload);
+                    productCode = ReadUtf8(payload);
                     break;
                 case (3, 2):
                     installPath = ParseSettings(payload);
@@ -85,7 +85,7 @@ internal static class BattleNetProductDatabase
         {
             if (fieldNumber == 1 && wireType == 2)
             {
-                return TryReadUtf8(payload);
+                return ReadUtf8(payload);
             }
         }
 
@@ -221,7 +221,7 @@ internal static class BattleNetProductDatabase
         return false;
     }
 
-    private static string? TryReadUtf8(ReadOnlySpan<byte> bytes)
+    private static string? ReadUtf8(ReadOnlySpan<byte> bytes)
     {
         return Encoding.UTF8.GetString(bytes);
     }

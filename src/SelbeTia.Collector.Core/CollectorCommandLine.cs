@@ -26,8 +26,8 @@ public static class CollectorCommandLineParser
 {
     public static CollectorCommandLine Parse(string[] args)
     {
-        var (command, parseArgs) = ParseCommand(args);
-        var options = ParseOptions(parseArgs);
+        var (command, optionArgs) = ParseCommand(args);
+        var options = ParseOptions(optionArgs);
         return new CollectorCommandLine(command, options);
     }
 
@@ -49,15 +49,14 @@ public static class CollectorCommandLineParser
         return ("scan", args);
     }
 
-    private static CollectorCliOptions ParseOptions(IEnumerable<string> args)
+    private static CollectorCliOptions ParseOptions(string[] args)
     {
         var options = new CollectorCliOptions();
-        var plain = args.ToArray();
 
-        for (var i = 0; i < plain.Length; i++)
+        for (var i = 0; i < args.Length; i++)
         {
             // Unknown arguments match no case and are ignored.
-            switch (plain[i])
+            switch (args[i])
             {
                 case "--full-rescan":
                     options.FullRescan = true;
@@ -65,24 +64,24 @@ public static class CollectorCommandLineParser
 
                 // A value option given last has no value and is skipped. Repeated options keep the
                 // last value, except --extra-root, which accumulates.
-                case "--base-url" when i + 1 < plain.Length:
-                    options.BaseUrl = plain[++i];
+                case "--base-url" when i + 1 < args.Length:
+                    options.BaseUrl = args[++i];
                     break;
 
-                case "--extra-root" when i + 1 < plain.Length:
-                    options.ExtraRoots.Add(plain[++i]);
+                case "--extra-root" when i + 1 < args.Length:
+                    options.ExtraRoots.Add(args[++i]);
                     break;
 
-                case "--submitter-key" when i + 1 < plain.Length:
-                    options.SubmitterKey = plain[++i];
+                case "--submitter-key" when i + 1 < args.Length:
+                    options.SubmitterKey = args[++i];
                     break;
 
-                case "--secret" when i + 1 < plain.Length:
-                    options.Secret = plain[++i];
+                case "--secret" when i + 1 < args.Length:
+                    options.Secret = args[++i];
                     break;
 
-                case "--command-token" when i + 1 < plain.Length:
-                    options.CommandToken = plain[++i];
+                case "--command-token" when i + 1 < args.Length:
+                    options.CommandToken = args[++i];
                     break;
 
             }

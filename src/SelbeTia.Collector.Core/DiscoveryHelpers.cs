@@ -35,8 +35,7 @@ internal static class DiscoveryHelpers
         var normalizedPath = Path.GetFullPath(candidate.InstallPath);
         if (discovered.TryGetValue(normalizedPath, out var existing))
         {
-            var prefer = IsHigherPriority(candidate, existing);
-            var winner = prefer ? candidate : existing;
+            var winner = IsHigherPriority(candidate, existing) ? candidate : existing;
             discovered[normalizedPath] = winner with
             {
                 InstallPath = normalizedPath,
@@ -88,9 +87,7 @@ internal static class DiscoveryHelpers
             return candidateScore > existingScore;
         }
 
-        return candidate.EvidencePaths.Count != existing.EvidencePaths.Count
-            ? candidate.EvidencePaths.Count > existing.EvidencePaths.Count
-            : false;
+        return candidate.EvidencePaths.Count > existing.EvidencePaths.Count;
     }
 
     /// <summary>

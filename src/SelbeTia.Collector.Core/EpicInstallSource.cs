@@ -151,8 +151,7 @@ public sealed class EpicInstallSource : IGameInstallSource
                         ? null
                         : new EpicManifest(displayName, installLocation);
                 })
-                .Where(x => x is not null)
-                .Cast<EpicManifest>()
+                .OfType<EpicManifest>()
                 .ToArray();
         }
         catch
